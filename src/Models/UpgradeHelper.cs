@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
@@ -40,6 +41,13 @@ namespace UnifiedEntryClientAutoUpdate.Models
         /// </summary>
         public UpgradeHelper()
         {
+            //配置的地址, 为空时使用内置地址
+            var address = ConfigurationManager.AppSettings["BaseAddress"];
+            if (!string.IsNullOrEmpty(address))
+            {
+                _baseAddress = new List<string>(address.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+            }
+
             var dir = string.Format("{0}\\{1:yyyyMMddHHmmss}_{2:N}", CurrentDirectoryPath, DateTime.Now, Guid.NewGuid());
 
             //创建临时目录
@@ -220,6 +228,7 @@ namespace UnifiedEntryClientAutoUpdate.Models
         {
             return !string.IsNullOrEmpty(name)
                 && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
+                && name.IndexOf('\\') < 0
                 && name != "."
                 && name != "..";
         }
