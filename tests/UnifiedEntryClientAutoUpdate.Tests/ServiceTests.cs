@@ -26,7 +26,8 @@ namespace UnifiedEntryClientAutoUpdate.Tests
             Assert.True(WaitFor(() => ReadLog(log).Contains("Service OnStart") && File.Exists(lockFile)), ReadLog(log));
             Run("kill", "-TERM " + File.ReadAllText(lockFile).Trim());
             Assert.True(WaitFor(() => ReadLog(log).Contains("Service OnStop")), ReadLog(log));
-            Assert.True(ReadLog(log).IndexOf("Service OnStart") < ReadLog(log).IndexOf("Service OnStop"));
+            var text = ReadLog(log);
+            Assert.True(text.IndexOf("Service OnStart") < text.IndexOf("Service OnStop"));
         }
 
         [Fact]
