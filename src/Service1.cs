@@ -33,9 +33,17 @@ namespace UnifiedEntryClientAutoUpdate
             timer.Start();
             timer.Elapsed += (sender, e) =>
             {
-                log.Info("Service CheckUpdateTimer");
-                var up = new UpgradeHelper();
-                up.Upgrade();
+                timer.Stop();//升级期间不再触发, 以免同时运行两个安装程序
+                try
+                {
+                    log.Info("Service CheckUpdateTimer");
+                    var up = new UpgradeHelper();
+                    up.Upgrade();
+                }
+                finally
+                {
+                    timer.Start();
+                }
             };
 
         }

@@ -89,6 +89,7 @@ namespace UnifiedEntryClientAutoUpdate.Models
                 if (rkeys != null)
                 {
                     var path = rkeys.GetValue("ImagePath").ToString().Replace("\"", string.Empty);
+                    rkeys.Close();
 
                     var fileInfo = new FileInfo(path);
                     if (fileInfo.Directory != null)
@@ -128,6 +129,8 @@ namespace UnifiedEntryClientAutoUpdate.Models
                 else
                 {
                     _log.Info("DownloadNewVersions false");
+                    File.Delete(TempConfigPath);//未安装, 不记录新版本
+                    DeleteTempDirectory();
                 }
             }
             else
@@ -245,6 +248,11 @@ namespace UnifiedEntryClientAutoUpdate.Models
                 {
                     _log.Error("Install WaitForExit");
                     pro.WaitForExit();//等待新程序运行结束
+                    if (pro.ExitCode != 0)
+                    {
+                        _log.Error("Install ExitCode:" + pro.ExitCode);
+                        File.Delete(TempConfigPath);//安装失败, 不记录新版本, 下次再装
+                    }
 
                     DeleteTempDirectory();
                 }
@@ -252,6 +260,8 @@ namespace UnifiedEntryClientAutoUpdate.Models
             catch (Exception ex)
             {
                 _log.Error("Install Error:" + ex.Message, ex);
+                File.Delete(TempConfigPath);
+                DeleteTempDirectory();
             }
         }
 

@@ -59,6 +59,19 @@ namespace UnifiedEntryClientAutoUpdate.Tests
         }
 
         [Fact]
+        public void Upgrade_keeps_the_installed_version_when_the_installer_fails()
+        {
+            WritePackages(_site, 2, "setup.exe");
+            var installedPackages = WritePackages(_install, 1, "setup.exe");
+            Directory.CreateDirectory(Path.Combine(_install, "setup-trace.log")); // 安装程序写不了它, 以非零退出
+
+            new UpgradeHelper().Upgrade();
+
+            Assert.Contains("/Website/CA/update/setup.exe", _requests);
+            Assert.Contains("\"Version\": 1", File.ReadAllText(installedPackages));
+        }
+
+        [Fact]
         public void Upgrade_refuses_a_name_that_is_not_a_plain_file_name()
         {
             File.Copy(Path.Combine(_site, "setup.exe"), Path.Combine(_site, "../setup.exe"));
