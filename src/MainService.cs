@@ -76,11 +76,6 @@ namespace UnifiedEntryClientAutoUpdate
 
 namespace UnifiedEntryClientAutoUpdate
 {
-    using System.Timers;
-    using Models;
-
-
-
     /// <summary>
     /// Program
     /// </summary>
