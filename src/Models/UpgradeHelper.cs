@@ -66,7 +66,7 @@ namespace UnifiedEntryClientAutoUpdate.Models
         }
 
         /// <summary>
-        /// 当前版本
+        /// 新版本
         /// </summary>
         public ClientInfo NewClientInfo { get; set; }
 
@@ -82,14 +82,14 @@ namespace UnifiedEntryClientAutoUpdate.Models
         {
             get
             {
-                var serviceKeys = @"SYSTEM\CurrentControlSet\Services\UnifiedEntryClientAutoUpdateService";
+                var serviceKeyPath = @"SYSTEM\CurrentControlSet\Services\UnifiedEntryClientAutoUpdateService";
 
-                RegistryKey rkeys = Registry.LocalMachine.OpenSubKey(serviceKeys);
+                RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey(serviceKeyPath);
 
-                if (rkeys != null)
+                if (serviceKey != null)
                 {
-                    var path = rkeys.GetValue("ImagePath").ToString().Replace("\"", string.Empty);
-                    rkeys.Close();
+                    var path = serviceKey.GetValue("ImagePath").ToString().Replace("\"", string.Empty);
+                    serviceKey.Close();
 
                     var fileInfo = new FileInfo(path);
                     if (fileInfo.Directory != null)
@@ -166,17 +166,17 @@ namespace UnifiedEntryClientAutoUpdate.Models
             {
                 try
                 {
-                    //加载当前版本
-                    var text = File.ReadAllText(TempConfigPath, Encoding.Default);
-                    NewClientInfo = JsonConvert.DeserializeObject<ClientInfo>(text);
+                    //加载新版本
+                    var newText = File.ReadAllText(TempConfigPath, Encoding.Default);
+                    NewClientInfo = JsonConvert.DeserializeObject<ClientInfo>(newText);
 
                     if (!File.Exists(ConfigPath))
                     {
                         return true;
                     }
 
-                    var text2 = File.ReadAllText(ConfigPath, Encoding.Default);
-                    var currentClientInfo = JsonConvert.DeserializeObject<ClientInfo>(text2);
+                    var currentText = File.ReadAllText(ConfigPath, Encoding.Default);
+                    var currentClientInfo = JsonConvert.DeserializeObject<ClientInfo>(currentText);
 
                     if (currentClientInfo == null)
                     {
